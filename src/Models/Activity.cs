@@ -1,0 +1,9 @@
+namespace ADTermPro.Models
+{
+    public enum ActivityType
+    {
+        Termination,
+        Cleanup,
+        Info
+    }
+}

@@ -1,0 +1,10 @@
+namespace ADTermPro.Models
+{
+    public enum AttributeHandlingMode
+    {
+        ClearNone,
+        ClearAll,
+        ClearAllExcept,
+        ClearOnly
+    }
+}

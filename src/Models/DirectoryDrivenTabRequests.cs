@@ -1,0 +1,10 @@
+namespace ADTermPro.Models
+{
+    public enum GroupHandlingMode
+    {
+        ClearNone,
+        ClearAll,
+        ClearAllExcept,
+        ClearOnly
+    }
+}

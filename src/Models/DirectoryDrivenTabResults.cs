@@ -1,0 +1,11 @@
+namespace ADTermPro.Models
+{
+    public enum ExecutionProgressStatus
+    {
+        Info,
+        Success,
+        Warning,
+        Error,
+        DryRun
+    }
+}

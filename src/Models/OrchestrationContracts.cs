@@ -1,0 +1,8 @@
+namespace ADTermPro.Models
+{
+    public enum TerminationMode
+    {
+        DisableAndMove,
+        DeleteImmediately
+    }
+}

@@ -1,0 +1,9 @@
+namespace ADTermPro.Views
+{
+    public enum UnsavedChangesChoice
+    {
+        Save,
+        ExitWithoutSaving,
+        Cancel
+    }
+}

@@ -1,0 +1,29 @@
+using System.Windows;
+using ADTermPro.Services;
+
+namespace ADTermPro.Views;
+
+public partial class ConfirmDeleteCleanupProfileWindow : Window
+{
+    public ConfirmDeleteCleanupProfileWindow(string profileName)
+    {
+        InitializeComponent();
+        ConfirmationMessage = $"Delete the custom cleanup profile \"{profileName}\"? This cannot be undone.";
+        DataContext = this;
+        SourceInitialized += (_, _) => WindowThemeService.ApplyTitleBarTheme(this, LocalAppSettings.GetTheme());
+    }
+
+    public string ConfirmationMessage { get; }
+
+    private void CancelButton_Click(object sender, RoutedEventArgs e)
+    {
+        DialogResult = false;
+        Close();
+    }
+
+    private void DeleteButton_Click(object sender, RoutedEventArgs e)
+    {
+        DialogResult = true;
+        Close();
+    }
+}
