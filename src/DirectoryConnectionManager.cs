@@ -59,7 +59,7 @@ public sealed class DirectoryConnectionManager
         {
             IsEnabled = true,
             IsConnected = true,
-            SecurityMode = ldapContext.ConnectionOptions.UseLdaps ? DirectorySecurityMode.Ldaps : DirectorySecurityMode.Ldap,
+            SecurityMode = ldapContext.ConnectionOptions.UseLdaps ? DirectorySecurityMode.LdapsFullAccess : DirectorySecurityMode.LdapReadOnly,
             LastError = null,
             LastAttemptUtc = DateTimeOffset.UtcNow
         };

@@ -51,7 +51,7 @@ public sealed class CleanupExecutionResult
                     : $"Cleanup previewed {PreflightEligibleAccountCount.Value} eligible account(s), but none remained eligible during final safety revalidation. No accounts were deleted.";
             }
 
-            if (Request.ExecutionMode == CleanupExecutionMode.DryRun && FailedAccountCount == 0)
+            if (Request.ExecutionMode == ExecutionMode.DryRun && FailedAccountCount == 0)
                 return $"Cleanup dry run evaluated {EligibleAccountCount} eligible account(s). No directory writes were performed. Dry-run skipped deletes: {DryRunSkippedAccountCount}.";
 
             if (FailedAccountCount > 0)

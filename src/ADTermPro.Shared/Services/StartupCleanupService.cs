@@ -61,7 +61,7 @@ public static class StartupCleanupService
 
         try
         {
-            var result = await AppServiceFactory.CleanupExecutionService.ExecuteAsync(request, cancellationToken: ct).ConfigureAwait(false);
+            var result = await AppServiceFactory.CleanupExecutionService.ExecuteAsync(request, ct: ct).ConfigureAwait(false);
             AppendExecutionActivity(result);
         }
         catch (OperationCanceledException)

@@ -493,10 +493,10 @@ public sealed class LdapCleanupExecutionService : ICleanupExecutionService
         CleanupStepResult result)
     {
         var status = result.IsDryRunSkipped
-            ? ExecutionProgressStatus.DryRunSkipped
+            ? ExecutionProgressStatus.DryRun
             : result.IsSuccess
                 ? ExecutionProgressStatus.Success
-                : ExecutionProgressStatus.Failed;
+                : ExecutionProgressStatus.Error;
 
         Report(progress, targetLabel, result.StepName, status, result.Summary);
     }

@@ -35,7 +35,7 @@ public sealed class LdapReadOnlyDirectoryUserSearchService : IReadOnlyDirectoryU
             return Task.FromResult(cachedResults);
         }
 
-        return Task.Run(() =>
+        return Task.Run<IReadOnlyList<DirectoryUserSearchResult>>(() =>
         {
             try
             {

@@ -36,7 +36,7 @@ public sealed class LdapDirectoryContext
             connection.Bind();
             var request = new System.DirectoryServices.Protocols.SearchRequest(
                 distinguishedName: string.Empty,
-                filter: "(objectClass=*)",
+                ldapFilter: "(objectClass=*)",
                 searchScope: System.DirectoryServices.Protocols.SearchScope.Base,
                 attributeList: ["defaultNamingContext"]);
             _ = (System.DirectoryServices.Protocols.SearchResponse)await SendRequestAsync(connection, request, ct).ConfigureAwait(false);
@@ -362,7 +362,7 @@ public sealed class LdapReadOnlyDirectoryAttributeLookupService : IReadOnlyDirec
 
         var request = new System.DirectoryServices.Protocols.SearchRequest(
             distinguishedName: string.Empty,
-            filter: "(objectClass=*)",
+            ldapFilter: "(objectClass=*)",
             searchScope: System.DirectoryServices.Protocols.SearchScope.Base,
             attributeList: ["schemaNamingContext"]);
 
