@@ -3,15 +3,15 @@
 # Samba AD DC on 127.0.0.1 (realm ADTERM.TEST, host dc1.adterm.test) used by the tests.
 # It is not the customer's directory; it only speaks the same LDAP/LDAPS protocol and AD schema.
 #
-# Usage: samba-dc.sh start | stop | env
+# Usage: samba-dc.sh start | stop
 #   start  installs Samba if missing (Debian, as root), provisions the domain once under
-#          $ADTERM_DC_DIR (default /tmp/adtermpro-dc), maps dc1.adterm.test to 127.0.0.1 in
-#          /etc/hosts, starts samba and waits for LDAP (389) and LDAPS (636).
+#          /tmp/adtermpro-dc, maps dc1.adterm.test to 127.0.0.1 in /etc/hosts, starts samba
+#          and waits for LDAP (389) and LDAPS (636). The test process gets the CA file and
+#          LDAPREFERRALS=off from tests/ADTermPro.Tests/test.runsettings.
 #   stop   stops the samba started by `start` (only the PID in its pid file).
-#   env    prints the `export` lines a test process needs: eval "$(samba-dc.sh env)"
 set -euo pipefail
 
-DIR="${ADTERM_DC_DIR:-/tmp/adtermpro-dc}"
+DIR=/tmp/adtermpro-dc
 REALM=ADTERM.TEST
 DOMAIN=ADTERM
 HOST=dc1.adterm.test
@@ -49,7 +49,6 @@ install_packages() {
 
 provision() {
   [[ -f "$DIR/.provisioned" ]] && return 0
-  [[ "$DIR" == /?*/?* ]] || die "ADTERM_DC_DIR must be an absolute path two levels deep"
   rm -rf "$DIR"   # a half-provisioned leftover
   mkdir -p "$DIR/run" "$DIR/log"
   : > "$DIR/empty.conf"
@@ -111,9 +110,5 @@ case "${1:-}" in
       echo "samba-dc: not running"
     fi
     ;;
-  env)
-    echo "export LDAPTLS_CACERT=$CACERT"
-    echo "export LDAPREFERRALS=off"
-    ;;
-  *) die "usage: $0 start|stop|env" ;;
+  *) die "usage: $0 start|stop" ;;
 esac
