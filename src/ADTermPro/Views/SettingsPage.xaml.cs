@@ -38,6 +38,11 @@ public partial class SettingsPage : Page
         await _viewModel.RetryDirectoryConnectionAsync();
     }
 
+    private async void SaveExecutionModeButton_Click(object sender, RoutedEventArgs e)
+    {
+        await _viewModel.SaveExecutionModeAsync();
+    }
+
     private async void ActivateLicenseButton_Click(object sender, RoutedEventArgs e)
     {
         await _viewModel.InstallLicenseAsync();
