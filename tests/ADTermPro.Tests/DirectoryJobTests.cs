@@ -116,7 +116,7 @@ public sealed class DirectoryJobTests : IDisposable
         Assert.NotEqual("9223372036854775807", _directory.Read(movedDn, "accountExpires"));
         Assert.Equal($"Terminated {DateTime.Now:MM/dd/yyyy}", _directory.Read(movedDn, "description"));
         Assert.Equal("Former employee", _directory.Read(movedDn, "title"));
-        Assert.Equal([keptGroup], _directory.ReadAll(movedDn, "memberOf"));
+        Assert.Equal([keptGroup], _directory.ReadAll(movedDn, "memberOf")!);
         Assert.Empty(_directory.ReadAll(removedGroup, "member")!);
         Assert.Empty(_directory.ReadAll(movedDn, "department")!);
         Assert.Empty(_directory.ReadAll(movedDn, "telephoneNumber")!);
@@ -211,6 +211,29 @@ public sealed class DirectoryJobTests : IDisposable
             TerminationConfigService.Save(TerminationConfig.CreateDefault());
             CleanupProfileService.SaveDefaultProfileName(CleanupProfileService.DefaultBuiltInProfileName);
         }
+    }
+
+    [Fact]
+    public async Task BulkCsv_DryRunOfTwoProfileGroups_IsLoggedPerGroup()
+    {
+        var annDn = _directory.CreateUser(_directory.RootOu, $"{_directory.Tag}ann");
+        var bobDn = _directory.CreateUser(_directory.RootOu, $"{_directory.Tag}bob");
+        await StandInDirectory.ConnectAsync(useLdaps: true);
+        var rows = BulkTerminationCsvService.Parse($"UserPrincipalName,Profile\n{_directory.Tag}ann@adterm.test,\n{_directory.Tag}bob@adterm.test,Delete Immediately\n");
+
+        await BulkTerminationCsvService.ResolveAsync(rows, AppServiceFactory.DirectoryUserSearchService);
+        var entries = new List<ActivityEntry>();
+        foreach (var request in BulkTerminationCsvService.BuildRequests(rows))
+        {
+            var result = await AppServiceFactory.TerminationExecutionService.ExecuteAsync(request);
+            BulkTerminationCsvService.ApplyResult(rows, result);
+            entries.Add(ExecutionActivityEntryFactory.CreateTerminationEntry(result, isBulkCsv: true, isRetry: false, request.Targets.Count));
+        }
+
+        Assert.Equal(["Bulk CSV Termination - Disable and Move - 1 row(s) - Dry Run", "Bulk CSV Termination - Delete Immediately - 1 row(s) - Dry Run"], entries.Select(entry => entry.Title));
+        Assert.All(rows, row => Assert.NotEmpty(row.Outcome));
+        Assert.True(_directory.Exists(annDn) && _directory.Exists(bobDn));
+        Assert.Equal("544", _directory.Read(annDn, "userAccountControl"));
     }
 
     private static Task<TerminationExecutionResult> Terminate(ExecutionMode executionMode, TerminationMode mode, TerminationConfig config, string userDn) =>
