@@ -404,7 +404,7 @@ public partial class TerminatePage : Page, INotifyPropertyChanged
                     "Cleanup Preflight Failed",
                     "Cleanup Preflight Failed",
                     "ADTermPro could not preview cleanup deletion candidates. No cleanup deletion was started." + Environment.NewLine + Environment.NewLine + GetConciseErrorDetail(ex),
-                    closeText: "Close")
+                    buttonText: "Close")
                 {
                     Owner = window
                 }.ShowDialog();
@@ -1170,7 +1170,7 @@ public partial class TerminatePage : Page, INotifyPropertyChanged
             "Unsaved Termination Profiles",
             "Unsaved Termination Profiles",
             "Termination and cleanup use the saved termination profile configuration. Save or discard the unsaved termination profile changes before continuing.",
-            closeText: "Close")
+            buttonText: "Close")
         {
             Owner = owner
         }.ShowDialog();

@@ -418,7 +418,7 @@ namespace ADTermPro.Views
             _isHandlingProfileSelection = true;
             try
             {
-                _viewModel.ActivateProfile(profile, createBackup: true);
+                _viewModel.ActivateProfile(profile, resetDirtyBaseline: true);
                 ProfileSelector.SelectedItem = profile;
             }
             finally
