@@ -160,14 +160,18 @@ public static class BulkTerminationCsvService
         return builder.ToString();
     }
 
-    private static TerminationConfig CreateEffectiveTerminationConfig(TerminationProfile profile)
+    /// <summary>The saved configuration with the default cleanup profile and, where given, the termination profile applied.</summary>
+    public static TerminationConfig CreateEffectiveTerminationConfig(TerminationProfile? profile)
     {
         var config = TerminationConfigService.Load().Clone();
         var defaultCleanupProfileName = CleanupProfileService.LoadDefaultProfileName();
         if (CleanupProfileService.TryGetProfile(defaultCleanupProfileName, out var cleanupProfile))
             config = CleanupProfileMapper.ApplyToConfig(config, cleanupProfile!);
 
-        return TerminationProfileMapper.ApplyToConfig(config, profile);
+        if (profile is not null)
+            config = TerminationProfileMapper.ApplyToConfig(config, profile);
+
+        return config;
     }
 
     private static List<List<string>> ParseRecords(string text)

@@ -935,18 +935,8 @@ public partial class TerminatePage : Page, INotifyPropertyChanged
         RefreshExecutionModeState();
     }
 
-    private TerminationConfig CreateEffectiveTerminationConfig()
-    {
-        var config = TerminationConfigService.Load().Clone();
-        var defaultCleanupProfileName = CleanupProfileService.LoadDefaultProfileName();
-        if (CleanupProfileService.TryGetProfile(defaultCleanupProfileName, out var cleanupProfile))
-            config = CleanupProfileMapper.ApplyToConfig(config, cleanupProfile!);
-
-        if (SelectedProfile is not null)
-            config = TerminationProfileMapper.ApplyToConfig(config, SelectedProfile.Profile);
-
-        return config;
-    }
+    private TerminationConfig CreateEffectiveTerminationConfig() =>
+        BulkTerminationCsvService.CreateEffectiveTerminationConfig(SelectedProfile?.Profile);
 
     private void RefreshProfileOptions(string? preferredProfileName = null)
     {
