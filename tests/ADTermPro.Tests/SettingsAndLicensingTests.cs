@@ -37,8 +37,25 @@ public sealed class SettingsAndLicensingTests
 
         Assert.True(ProfileStorageLocationService.PathsEqual(shared, ProfileStorageLocationService.GetActiveFolder()));
         Assert.True(File.Exists(Path.Combine(shared, ProfileStorageLocationService.TerminationProfilesFileName)));
+        TerminationProfileService.SaveProfile(TerminationProfileMapper.CreateFromConfig("Shared Leavers", TerminationConfig.CreateDefault()));
+        CleanupProfileService.SaveProfile(new CleanupProfile { ProfileName = "Shared Cleanup", CleanupThresholdDays = 60 });
+        Assert.Contains("Shared Leavers", File.ReadAllText(ProfileStorageLocationService.GetTerminationProfilesPath(shared)));
+        Assert.Contains("Shared Cleanup", File.ReadAllText(ProfileStorageLocationService.GetCleanupProfilesPath(shared)));
+        Assert.Contains(TerminationProfileService.LoadProfiles(), profile => profile.ProfileName == "Shared Leavers");
+        Assert.Contains(CleanupProfileService.LoadProfiles(), profile => profile.ProfileName == "Shared Cleanup");
+
+        var exported = TestEnvironment.NewFolder();
+        TerminationConfigService.ExportProfiles(exported);
+        TerminationProfileService.SaveCustomProfiles([]);
+        CleanupProfileService.SaveCustomProfiles([]);
+        Assert.True(TerminationConfigService.ImportProfiles(exported).IsSuccess);
+        Assert.Contains(TerminationProfileService.LoadProfiles(), profile => profile.ProfileName == "Shared Leavers");
+        Assert.Contains(CleanupProfileService.LoadProfiles(), profile => profile.ProfileName == "Shared Cleanup");
+
         TerminationConfigService.ResetActiveProfileStorageFolder();
         Assert.True(ProfileStorageLocationService.IsDefaultFolder(ProfileStorageLocationService.GetActiveFolder()));
+        Assert.DoesNotContain(TerminationProfileService.LoadProfiles(), profile => profile.ProfileName == "Shared Leavers");
+        Assert.DoesNotContain(CleanupProfileService.LoadProfiles(), profile => profile.ProfileName == "Shared Cleanup");
     }
 
     [Fact]

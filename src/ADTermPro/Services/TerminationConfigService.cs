@@ -185,11 +185,11 @@ public static class TerminationConfigService
         Directory.CreateDirectory(normalized);
 
         File.Copy(
-            ProfileStorageLocationService.GetTerminationProfilesPath(),
+            ProfileStorageLocationService.GetTerminationProfilesPath(ActiveProfileStorageFolder),
             ProfileStorageLocationService.GetTerminationProfilesPath(normalized),
             overwrite: true);
         File.Copy(
-            ProfileStorageLocationService.GetCleanupProfilesPath(),
+            ProfileStorageLocationService.GetCleanupProfilesPath(ActiveProfileStorageFolder),
             ProfileStorageLocationService.GetCleanupProfilesPath(normalized),
             overwrite: true);
     }
@@ -546,7 +546,7 @@ public static class TerminationConfigService
 
     private static TerminationProfilesDocument LoadTerminationProfilesDocument(string? folder = null)
     {
-        var normalizedFolder = ProfileStorageLocationService.NormalizeFolderOrDefault(folder);
+        var normalizedFolder = ProfileStorageLocationService.NormalizeFolderOrDefault(folder ?? ActiveProfileStorageFolder);
         EnsureProfileStoreInitialized(normalizedFolder);
         var rawJson = File.ReadAllText(ProfileStorageLocationService.GetTerminationProfilesPath(normalizedFolder));
         var source = string.IsNullOrWhiteSpace(rawJson)
@@ -563,7 +563,7 @@ public static class TerminationConfigService
 
     private static void SaveTerminationProfilesDocument(TerminationProfilesDocument document, string? folder = null)
     {
-        var normalizedFolder = ProfileStorageLocationService.NormalizeFolderOrDefault(folder);
+        var normalizedFolder = ProfileStorageLocationService.NormalizeFolderOrDefault(folder ?? ActiveProfileStorageFolder);
         Directory.CreateDirectory(normalizedFolder);
         var json = JsonSerializer.Serialize(SanitizeTerminationProfilesDocument(document), SerializerOptions);
         File.WriteAllText(ProfileStorageLocationService.GetTerminationProfilesPath(normalizedFolder), json);
@@ -571,7 +571,7 @@ public static class TerminationConfigService
 
     private static CleanupProfilesDocument LoadCleanupProfilesDocument(string? folder = null)
     {
-        var normalizedFolder = ProfileStorageLocationService.NormalizeFolderOrDefault(folder);
+        var normalizedFolder = ProfileStorageLocationService.NormalizeFolderOrDefault(folder ?? ActiveProfileStorageFolder);
         EnsureProfileStoreInitialized(normalizedFolder);
         var rawJson = File.ReadAllText(ProfileStorageLocationService.GetCleanupProfilesPath(normalizedFolder));
         var source = string.IsNullOrWhiteSpace(rawJson)
@@ -588,7 +588,7 @@ public static class TerminationConfigService
 
     private static void SaveCleanupProfilesDocument(CleanupProfilesDocument document, string? folder = null)
     {
-        var normalizedFolder = ProfileStorageLocationService.NormalizeFolderOrDefault(folder);
+        var normalizedFolder = ProfileStorageLocationService.NormalizeFolderOrDefault(folder ?? ActiveProfileStorageFolder);
         Directory.CreateDirectory(normalizedFolder);
         var json = JsonSerializer.Serialize(SanitizeCleanupProfilesDocument(document), SerializerOptions);
         File.WriteAllText(ProfileStorageLocationService.GetCleanupProfilesPath(normalizedFolder), json);
