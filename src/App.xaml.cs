@@ -15,10 +15,15 @@ public partial class App : Application
         foreach (Window window in Current.Windows)
             WindowThemeService.ApplyTitleBarTheme(window, theme);
 
-        if (Current.MainWindow is { } shell)
+        if (Current.MainWindow is MainWindow shell)
         {
-            shell.Background = dark ? new SolidColorBrush(Color.FromRgb(32, 32, 32)) : Brushes.White;
+            shell.Background = shell.PageFrame.Background = dark ? new SolidColorBrush(Color.FromRgb(32, 32, 32)) : Brushes.White;
             shell.Foreground = dark ? Brushes.White : Brushes.Black;
+            if (shell.PageFrame.Content is Page page)
+            {
+                page.Background = shell.Background;
+                page.Foreground = shell.Foreground;
+            }
         }
     }
 

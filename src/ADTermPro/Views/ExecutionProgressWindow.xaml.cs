@@ -33,6 +33,7 @@ public partial class ExecutionProgressWindow : Window
         using var cancellation = new CancellationTokenSource();
         _cancellation = cancellation;
         Show();
+        owner.IsEnabled = false;
 
         var progress = new Progress<ExecutionProgressUpdate>(update =>
         {
@@ -60,6 +61,7 @@ public partial class ExecutionProgressWindow : Window
         finally
         {
             _cancellation = null;
+            owner.IsEnabled = true;
             ActionButton.Content = "Close";
             ActionButton.IsEnabled = true;
         }

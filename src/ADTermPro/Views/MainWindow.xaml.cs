@@ -77,6 +77,7 @@ public partial class MainWindow : Window
     {
         while (PageFrame.CanGoBack)
             PageFrame.RemoveBackEntry();
+        App.ApplyTheme(LocalAppSettings.GetTheme());
     }
 
     private void MainWindow_Closing(object? sender, CancelEventArgs e) => e.Cancel = !ConfirmNavigateAway(PageFrame.Content);

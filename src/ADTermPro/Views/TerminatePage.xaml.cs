@@ -305,6 +305,7 @@ public partial class TerminatePage : Page, INotifyPropertyChanged
         if (!SearchResultsDropdown.IsOpen || SearchResults.Count == 0)
             return;
 
+        SearchResultsScrollViewer.ScrollToVerticalOffset(SearchResultsScrollViewer.VerticalOffset - e.Delta);
         e.Handled = true;
     }
 
