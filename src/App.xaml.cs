@@ -17,13 +17,9 @@ public partial class App : Application
 
         if (Current.MainWindow is MainWindow shell)
         {
-            shell.Background = shell.PageFrame.Background = dark ? new SolidColorBrush(Color.FromRgb(32, 32, 32)) : Brushes.White;
+            shell.Background = dark ? new SolidColorBrush(Color.FromRgb(32, 32, 32)) : Brushes.White;
             shell.Foreground = dark ? Brushes.White : Brushes.Black;
-            if (shell.PageFrame.Content is Page page)
-            {
-                page.Background = shell.Background;
-                page.Foreground = shell.Foreground;
-            }
+            shell.ApplyPageTheme();
         }
     }
 

@@ -77,7 +77,18 @@ public partial class MainWindow : Window
     {
         while (PageFrame.CanGoBack)
             PageFrame.RemoveBackEntry();
-        App.ApplyTheme(LocalAppSettings.GetTheme());
+        ApplyPageTheme();
+    }
+
+    // A Frame does not pass inherited colours on to its page, so the shell's theme colours are copied to both.
+    public void ApplyPageTheme()
+    {
+        PageFrame.Background = Background;
+        if (PageFrame.Content is Page page)
+        {
+            page.Background = Background;
+            page.Foreground = Foreground;
+        }
     }
 
     private void MainWindow_Closing(object? sender, CancelEventArgs e) => e.Cancel = !ConfirmNavigateAway(PageFrame.Content);
