@@ -49,7 +49,7 @@ public sealed class DirectoryConnectionManager
             return SetFailure(previousConnected, "Domain could not be reached or you are not authenticated. Run on a domain-joined machine with appropriate access.");
         }
 
-        var pingResult = await TryPingWithWarmupRetryAsync(ldapContext, linkedToken).ConfigureAwait(false);
+        var pingResult = await TryPingWithWarmupRetryAsync(ldapContext, linkedToken, ct).ConfigureAwait(false);
         if (!pingResult.IsSuccess)
         {
             return SetFailure(previousConnected, pingResult.Message);
@@ -82,7 +82,8 @@ public sealed class DirectoryConnectionManager
 
     private static async Task<DirectoryOperationResult> TryPingWithWarmupRetryAsync(
         LdapDirectoryContext ldapContext,
-        CancellationToken ct)
+        CancellationToken ct,
+        CancellationToken callerToken)
     {
         const int maxAttempts = 2;
         for (var attempt = 1; attempt <= maxAttempts; attempt++)
@@ -108,7 +109,7 @@ public sealed class DirectoryConnectionManager
                     return DirectoryOperationResult.Failure("DirectoryConnectionFailed", message);
                 }
             }
-            catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+            catch (OperationCanceledException) when (!callerToken.IsCancellationRequested)
             {
                 pingTimer.Stop();
                 StartupTrace.Write($"PING fail ({pingTimer.ElapsedMilliseconds} ms) attempt={attempt}: Timeout while checking directory connection.");
@@ -129,7 +130,7 @@ public sealed class DirectoryConnectionManager
                 }
             }
 
-            await Task.Delay(750, ct).ConfigureAwait(false);
+            await Task.Delay(750, callerToken).ConfigureAwait(false);
         }
 
         return DirectoryOperationResult.Failure("DirectoryConnectionFailed",

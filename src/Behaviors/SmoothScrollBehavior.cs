@@ -57,10 +57,23 @@ namespace ADTermPro.Behaviors
 
                 scrollViewer.PreviewMouseWheel += OnPreviewMouseWheel;
                 scrollViewer.Unloaded += ScrollViewer_Unloaded;
+                scrollViewer.Loaded += ScrollViewer_Loaded;
             }
             else
             {
+                scrollViewer.Loaded -= ScrollViewer_Loaded;
                 Detach(scrollViewer);
+            }
+        }
+
+        // A viewer that is unloaded (e.g. its tab switched away) is detached; it is attached again when it loads.
+        private static void ScrollViewer_Loaded(object sender, RoutedEventArgs e)
+        {
+            if (sender is ScrollViewer scrollViewer && GetEnable(scrollViewer) && !States.ContainsKey(scrollViewer))
+            {
+                States.Add(scrollViewer, new SmoothScrollState());
+                scrollViewer.PreviewMouseWheel += OnPreviewMouseWheel;
+                scrollViewer.Unloaded += ScrollViewer_Unloaded;
             }
         }
 
@@ -163,8 +176,8 @@ namespace ADTermPro.Behaviors
                 double frictionFactor = Math.Pow(0.001, dt);
                 state.ScrollVelocity *= frictionFactor;
 
-                // Update target from current velocity
-                state.ScrollTarget = Math.Clamp(state.ScrollTarget + state.ScrollVelocity, 0, scrollViewer.ScrollableHeight);
+                // Update target from current velocity (pixels per 60 Hz frame, scaled by the time step)
+                state.ScrollTarget = Math.Clamp(state.ScrollTarget + state.ScrollVelocity * dt * 60.0, 0, scrollViewer.ScrollableHeight);
 
                 // Sub-pixel continuous interpolation: move frame-by-frame closer to target
                 double currentOffset = scrollViewer.VerticalOffset;

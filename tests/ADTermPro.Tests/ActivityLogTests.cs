@@ -38,6 +38,14 @@ public sealed class ActivityLogTests
     public void UnreadableLog_IsBackedUpAndReplacedByARecoveryEntry()
     {
         ActivityLogService.Append(new ActivityEntry { Title = "Before corruption" });
+        ActivityLogRecoveryNotice.TryConsume(out _);
+        using (new FileStream(ActivityLogService.LogFilePath, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+        {
+            Assert.Throws<IOException>(() => ActivityLogService.Load());
+        }
+
+        Assert.Contains(ActivityLogService.Load(), entry => entry.Title == "Before corruption");
+        Assert.False(ActivityLogRecoveryNotice.TryConsume(out _));
         File.WriteAllText(ActivityLogService.LogFilePath, "{ not json");
         ActivityLogRecoveryNotice.TryConsume(out _);
 

@@ -83,7 +83,7 @@ public sealed class DirectoryJobTests : IDisposable
     {
         var staff = _directory.CreateOu("Staff", _directory.RootOu);
         var disabled = _directory.CreateOu("Disabled", _directory.RootOu);
-        var userDn = _directory.CreateUser(staff, $"{_directory.Tag}eve", attributes: [("title", "Engineer"), ("department", "R&D"), ("telephoneNumber", "555"), ("company", "Example")]);
+        var userDn = _directory.CreateUser(staff, $"{_directory.Tag}eve", attributes: [("title", "Engineer"), ("department", "R&D"), ("telephoneNumber", "555"), ("physicalDeliveryOfficeName", "Room 4"), ("company", "Example")]);
         var keptGroup = _directory.CreateGroup(_directory.RootOu, $"{_directory.Tag}-keep", userDn);
         var removedGroup = _directory.CreateGroup(_directory.RootOu, $"{_directory.Tag}-projects", userDn);
         await StandInDirectory.ConnectAsync(useLdaps: true);
@@ -95,7 +95,7 @@ public sealed class DirectoryJobTests : IDisposable
         config.GroupHandlingMode = GroupHandlingMode.ClearOnly;
         config.ManagedGroupEntries = [$"{_directory.Tag}-projects"];
         config.AttributeHandlingMode = AttributeHandlingMode.ClearOnly;
-        config.ManagedAttributeEntries = ["department", "telephoneNumber"];
+        config.ManagedAttributeEntries = ["department", "telephoneNumber", TerminationManagedAttributeCatalog.Definitions.First(attribute => attribute.DisplayName == "Office").AttributeName];
 
         var dryRun = await Terminate(ExecutionMode.DryRun, TerminationMode.DisableAndMove, config, userDn);
 
@@ -120,6 +120,7 @@ public sealed class DirectoryJobTests : IDisposable
         Assert.Empty(_directory.ReadAll(removedGroup, "member")!);
         Assert.Empty(_directory.ReadAll(movedDn, "department")!);
         Assert.Empty(_directory.ReadAll(movedDn, "telephoneNumber")!);
+        Assert.Empty(_directory.ReadAll(movedDn, "physicalDeliveryOfficeName")!);
         Assert.Equal("Example", _directory.Read(movedDn, "company"));
     }
 

@@ -22,6 +22,8 @@ public sealed class ProfileTests
         Assert.True(TerminationProfileService.TryGetProfile("Leavers", out var saved));
         Assert.Equal("OU=Disabled,DC=example,DC=test", saved.DisabledUsersOu);
         Assert.Equal("Leavers", TerminationProfileService.LoadDefaultProfileName());
+        TerminationProfileService.SaveProfile(TerminationProfileMapper.CreateFromConfig("Archive", config));
+        Assert.Equal("Leavers", TerminationProfileService.LoadDefaultProfileName());
 
         var exportPath = Path.Combine(TestEnvironment.NewFolder(), "termination.json");
         TerminationConfigService.ExportTerminationProfilesToFile(exportPath);
@@ -63,7 +65,9 @@ public sealed class ProfileTests
         var viewModel = new CleanupProfilesViewModel();
         Assert.Contains(viewModel.ProfileOptions, option => option.Profile.ProfileName == CleanupProfileService.DefaultBuiltInProfileName);
 
+        viewModel.CleanupOu = "OU=Old,DC=example,DC=test";
         Assert.True(viewModel.CreateNewProfile("Quarterly"));
+        Assert.Equal(string.Empty, viewModel.CleanupOu);
         viewModel.CleanupOu = "OU=Expired,DC=example,DC=test";
         viewModel.CleanupThresholdDaysText = "-1";
         Assert.False(viewModel.IsValid);
@@ -74,11 +78,44 @@ public sealed class ProfileTests
         Assert.True(CleanupProfileService.TryGetProfile("Quarterly", out var saved));
         Assert.Equal(90, saved.CleanupThresholdDays);
         Assert.Equal("Quarterly", CleanupProfileService.LoadDefaultProfileName());
+        CleanupProfileService.SaveProfile(new CleanupProfile { ProfileName = "Annual" });
+        Assert.Equal("Quarterly", CleanupProfileService.LoadDefaultProfileName());
         var config = CleanupProfileMapper.ApplyToConfig(TerminationConfig.CreateDefault(), saved);
         Assert.Equal("OU=Expired,DC=example,DC=test", config.CleanupOu);
 
         viewModel.DeleteSelectedProfile();
         Assert.False(CleanupProfileService.TryGetProfile("Quarterly", out _));
         Assert.Equal(CleanupProfileService.DefaultBuiltInProfileName, CleanupProfileService.LoadDefaultProfileName());
+    }
+
+    [Fact]
+    public void CleanupProfiles_UnsavedEditsStayPendingUntilSavedOrDiscarded()
+    {
+        var viewModel = new CleanupProfilesViewModel();
+        Assert.True(viewModel.CreateNewProfile("Monthly"));
+        viewModel.CleanupOu = "OU=Expired,DC=example,DC=test";
+        Assert.True(viewModel.SaveSelectedProfile());
+        try
+        {
+            viewModel.CleanupThresholdDaysText = "45";
+            viewModel.CleanupOnStartup = true;
+            viewModel.SetSelectedProfileAsDefault();
+            Assert.True(viewModel.IsDirty);
+            Assert.True(viewModel.CanSaveCleanupOnStartup);
+
+            viewModel.DiscardChanges();
+            Assert.False(viewModel.IsDirty);
+            Assert.Equal("30", viewModel.CleanupThresholdDaysText);
+            Assert.False(viewModel.CleanupOnStartup);
+
+            viewModel.CleanupOnStartup = true;
+            Assert.True(viewModel.SaveSelectedProfile());
+            Assert.True(TerminationConfigService.Load().CleanupOnStartup);
+        }
+        finally
+        {
+            TerminationConfigService.Save(TerminationConfig.CreateDefault());
+            viewModel.DeleteSelectedProfile();
+        }
     }
 }

@@ -29,7 +29,7 @@ public static class ActivityLogService
         {
             raw = File.ReadAllText(LogPath);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not IOException)
         {
             return RecoverUnreadableLog(rawJson: null, ex);
         }

@@ -396,10 +396,10 @@ public static class AppServiceFactory
             }
 
             var discoveredBaseDn = BuildBaseDn(domainNameFromOs);
-            var resolvedProfile = profile ?? new DomainProfile
+            var resolvedProfile = new DomainProfile
             {
-                Id = "runtime-auto-domain",
-                DisplayName = "Runtime Auto Domain"
+                Id = profile?.Id ?? "runtime-auto-domain",
+                DisplayName = profile?.DisplayName ?? "Runtime Auto Domain"
             };
             resolvedProfile.DirectoryConnectionOptions = new DirectoryConnectionOptions
             {

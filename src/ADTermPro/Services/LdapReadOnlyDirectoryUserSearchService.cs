@@ -56,7 +56,7 @@ public sealed class LdapReadOnlyDirectoryUserSearchService : IReadOnlyDirectoryU
                     SizeLimit = 25
                 };
 
-                var response = (SearchResponse)connection.SendRequest(request);
+                var response = LdapDirectoryContext.SendSearchRequest(connection, request);
                 var users = response.Entries
                     .Cast<SearchResultEntry>()
                     .Select(MapUserLookupResult)

@@ -941,7 +941,7 @@ public static class TerminationConfigService
     private static List<TerminationProfile> AssignTerminationProfileIds(List<TerminationProfile> profiles, bool isBuiltInCollection)
     {
         var usedIds = new HashSet<string>(ReservedTerminationProfileIds, StringComparer.OrdinalIgnoreCase);
-        var nextNumber = GetMaxNumericSuffix(usedIds, "P") + 1;
+        var nextNumber = GetMaxNumericSuffix(usedIds.Concat(profiles.Select(profile => profile.ProfileId)), "P") + 1;
 
         foreach (var profile in profiles)
         {
@@ -970,7 +970,7 @@ public static class TerminationConfigService
     private static List<CleanupProfile> AssignCleanupProfileIds(List<CleanupProfile> profiles, bool isBuiltInCollection)
     {
         var usedIds = new HashSet<string>(ReservedCleanupProfileIds, StringComparer.OrdinalIgnoreCase);
-        var nextNumber = GetMaxNumericSuffix(usedIds, "C") + 1;
+        var nextNumber = GetMaxNumericSuffix(usedIds.Concat(profiles.Select(profile => profile.ProfileId)), "C") + 1;
 
         foreach (var profile in profiles)
         {

@@ -20,7 +20,7 @@ public static bool IsSelectableManagedAttribute(string attributeName)
     [
         new DirectoryAttributeDefinition { DisplayName = "Manager", AttributeName = "manager" },
         new DirectoryAttributeDefinition { DisplayName = "Department", AttributeName = "department" },
-        new DirectoryAttributeDefinition { DisplayName = "Office", AttributeName = "office" },
+        new DirectoryAttributeDefinition { DisplayName = "Office", AttributeName = "physicalDeliveryOfficeName" },
         new DirectoryAttributeDefinition { DisplayName = "Office Phone", AttributeName = "telephoneNumber" },
         new DirectoryAttributeDefinition { DisplayName = "Company", AttributeName = "company" },
         new DirectoryAttributeDefinition { DisplayName = "Employee ID", AttributeName = "employeeID" },

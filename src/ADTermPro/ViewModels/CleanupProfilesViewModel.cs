@@ -224,6 +224,7 @@ namespace ADTermPro.ViewModels
 
         public void DiscardChanges()
         {
+            LoadCleanupOnStartupSetting();
             RefreshProfiles(_lastSavedProfileName);
             if (SelectedProfile is not null)
             {
@@ -242,6 +243,11 @@ namespace ADTermPro.ViewModels
             var snapshot = CreateCurrentProfileSnapshot(SelectedProfile.Profile.ProfileName);
             snapshot.IsBuiltIn = SelectedProfile.IsBuiltIn;
             CleanupProfileService.SaveProfile(snapshot);
+            if (CanSaveCleanupOnStartup)
+            {
+                SaveCleanupOnStartup();
+            }
+
             RefreshProfiles(snapshot.ProfileName);
 
             if (SelectedProfile is not null)
@@ -272,7 +278,14 @@ namespace ADTermPro.ViewModels
                 IsBuiltIn = false
             }));
             RefreshProfiles(normalizedName);
-            CaptureCurrentStateAsBaseline();
+            if (SelectedProfile is not null)
+            {
+                ApplySelectedProfile(SelectedProfile.Profile, resetDirtyBaseline: true);
+            }
+            else
+            {
+                CaptureCurrentStateAsBaseline();
+            }
             RecalculateState();
             ShowSaveOverlay("Cleanup profile created.");
             return true;
@@ -305,7 +318,7 @@ namespace ADTermPro.ViewModels
 
             CleanupProfileService.SaveDefaultProfileName(SelectedProfile.Profile.ProfileName);
             RefreshProfiles(SelectedProfile.Profile.ProfileName);
-            CaptureCurrentStateAsBaseline();
+            _lastSavedDefaultProfileName = CleanupProfileService.LoadDefaultProfileName();
             RecalculateState();
             ShowSaveOverlay("Default cleanup profile saved.");
         }
@@ -526,7 +539,7 @@ namespace ADTermPro.ViewModels
                 : CreateCurrentProfileSnapshot(SelectedProfile.Profile.ProfileName);
             _lastSavedProfileName = SelectedProfile?.Profile.ProfileName?.Trim() ?? string.Empty;
             _lastSavedDefaultProfileName = CleanupProfileService.LoadDefaultProfileName();
-            _savedCleanupOnStartup = CleanupOnStartup;
+            _savedCleanupOnStartup = TerminationConfigService.Load().CleanupOnStartup;
             OnPropertyChanged(nameof(CanSaveCleanupOnStartup));
         }
 

@@ -153,9 +153,10 @@ public sealed class SettingsViewModel : INotifyPropertyChanged
                 if (!int.TryParse(Port, out var parsedCurrentPort) || parsedCurrentPort == previousDefaultPort)
                 {
                     SetPortForMode(value);
-                    RecalculateDirty();
                 }
             }
+
+            RecalculateDirty();
         }
     }
 

@@ -934,7 +934,14 @@ public sealed class TerminationConfigViewModel : INotifyPropertyChanged
 
         TerminationProfileService.SaveCustomProfiles(customProfiles);
         RefreshProfiles(normalizedName);
-        CaptureCurrentStateAsBaseline();
+        if (SelectedProfile is not null)
+        {
+            ApplySelectedProfile(SelectedProfile.Profile, resetDirtyBaseline: true);
+        }
+        else
+        {
+            CaptureCurrentStateAsBaseline();
+        }
         RecalculateState();
         ShowSaveOverlay("Termination profile created.");
         return true;
@@ -985,7 +992,6 @@ public sealed class TerminationConfigViewModel : INotifyPropertyChanged
 
         TerminationProfileService.SaveDefaultProfileName(SelectedProfile.Profile.ProfileName);
         RefreshProfiles(SelectedProfile.Profile.ProfileName);
-        CaptureCurrentStateAsBaseline();
         RecalculateState();
         ShowSaveOverlay("Default termination profile saved.");
     }
@@ -1989,7 +1995,11 @@ public sealed class TerminationConfigViewModel : INotifyPropertyChanged
             return true;
         }
 
-        return !ProfilesMatch(CreateSelectedProfileSnapshot(), _lastSavedSelectedProfileSnapshot);
+        return !ProfilesMatch(CreateSelectedProfileSnapshot(), _lastSavedSelectedProfileSnapshot)
+               || currentConfig.ExecutionMode != _lastSavedConfig.ExecutionMode
+               || !string.Equals(currentConfig.CleanupOu, _lastSavedConfig.CleanupOu, StringComparison.Ordinal)
+               || currentConfig.CleanupThresholdDays != _lastSavedConfig.CleanupThresholdDays
+               || currentConfig.CleanupOnStartup != _lastSavedConfig.CleanupOnStartup;
     }
 
     private TerminationProfile CreateSelectedProfileSnapshot()

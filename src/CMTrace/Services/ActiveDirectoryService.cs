@@ -111,7 +111,7 @@ public sealed class LdapDirectoryContext
                 request.SizeLimit = sizeLimit;
             }
 
-            var response = (System.DirectoryServices.Protocols.SearchResponse)connection.SendRequest(request);
+            var response = SendSearchRequest(connection, request);
 
             var containers = new List<(string, string, bool)>();
             foreach (System.DirectoryServices.Protocols.SearchResultEntry entry in response.Entries)
@@ -160,6 +160,23 @@ public sealed class LdapDirectoryContext
         }
 
         return attribute[0]?.ToString()?.Trim() ?? string.Empty;
+    }
+
+    // A search capped by its SizeLimit is answered with the first matches and the SizeLimitExceeded
+    // result code, which SendRequest throws; those first matches are the search's result.
+    public static System.DirectoryServices.Protocols.SearchResponse SendSearchRequest(
+        System.DirectoryServices.Protocols.LdapConnection connection,
+        System.DirectoryServices.Protocols.SearchRequest request)
+    {
+        try
+        {
+            return (System.DirectoryServices.Protocols.SearchResponse)connection.SendRequest(request);
+        }
+        catch (System.DirectoryServices.Protocols.DirectoryOperationException ex)
+            when (ex.Response is System.DirectoryServices.Protocols.SearchResponse { ResultCode: System.DirectoryServices.Protocols.ResultCode.SizeLimitExceeded } firstMatches)
+        {
+            return firstMatches;
+        }
     }
 
     public static string EscapeFilterValue(string value)
@@ -333,7 +350,7 @@ public sealed class LdapReadOnlyDirectoryAttributeLookupService : IReadOnlyDirec
                     SizeLimit = 50
                 };
 
-                var response = (System.DirectoryServices.Protocols.SearchResponse)connection.SendRequest(request);
+                var response = LdapDirectoryContext.SendSearchRequest(connection, request);
                 var results = response.Entries
                     .Cast<System.DirectoryServices.Protocols.SearchResultEntry>()
                     .Select(MapDefinition)
@@ -510,7 +527,7 @@ public sealed class LdapReadOnlyDirectoryGroupLookupService : IReadOnlyDirectory
                 SizeLimit = 25
             };
 
-            var response = (System.DirectoryServices.Protocols.SearchResponse)connection.SendRequest(request);
+            var response = LdapDirectoryContext.SendSearchRequest(connection, request);
             var results = response.Entries
                 .Cast<System.DirectoryServices.Protocols.SearchResultEntry>()
                 .Select(MapGroupLookupResult)
