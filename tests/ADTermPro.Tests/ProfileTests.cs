@@ -17,6 +17,8 @@ public sealed class ProfileTests
         config.DisabledOu = " OU=Disabled,DC=example,DC=test ";
         config.GroupHandlingMode = GroupHandlingMode.ClearAll;
         TerminationProfileService.SaveProfile(TerminationProfileMapper.CreateFromConfig("Leavers", config));
+        TerminationProfileService.SaveDefaultProfileName("Delete Immediately");
+        Assert.Equal("Delete Immediately", TerminationProfileService.LoadDefaultProfileName());
         TerminationProfileService.SaveDefaultProfileName("leavers");
 
         Assert.True(TerminationProfileService.TryGetProfile("Leavers", out var saved));
@@ -111,6 +113,7 @@ public sealed class ProfileTests
             viewModel.CleanupOnStartup = true;
             Assert.True(viewModel.SaveSelectedProfile());
             Assert.True(TerminationConfigService.Load().CleanupOnStartup);
+            Assert.Equal("Monthly", CleanupProfileService.LoadDefaultProfileName());
         }
         finally
         {

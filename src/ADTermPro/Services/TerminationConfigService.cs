@@ -921,7 +921,7 @@ public static class TerminationConfigService
                 string.Equals(profile.ProfileId, normalized, StringComparison.OrdinalIgnoreCase)
                 || string.Equals(profile.ProfileName, normalized, StringComparison.OrdinalIgnoreCase));
 
-        return match?.ProfileId ?? "P-002";
+        return match?.ProfileId ?? ReservedTerminationProfileIds.FirstOrDefault(id => string.Equals(id, normalized, StringComparison.OrdinalIgnoreCase)) ?? "P-002";
     }
 
     private static bool ShouldRewriteTerminationProfilesDocument(TerminationProfilesDocument? source, TerminationProfilesDocument safeDocument)

@@ -242,6 +242,7 @@ namespace ADTermPro.ViewModels
 
             var snapshot = CreateCurrentProfileSnapshot(SelectedProfile.Profile.ProfileName);
             snapshot.IsBuiltIn = SelectedProfile.IsBuiltIn;
+            snapshot.ProfileId = SelectedProfile.Profile.ProfileId;
             CleanupProfileService.SaveProfile(snapshot);
             if (CanSaveCleanupOnStartup)
             {
@@ -470,8 +471,8 @@ namespace ADTermPro.ViewModels
             _isApplyingProfileSelection = true;
             try
             {
-                PendingSelectedProfile = selected;
                 SelectedProfile = selected;
+                PendingSelectedProfile = selected;
             }
             finally
             {

@@ -818,7 +818,11 @@ public sealed class SettingsViewModel : INotifyPropertyChanged
         });
 
         UpdateDirectoryStatusText();
-        CaptureCurrentStateAsBaseline();
+        _savedDomainFqdn = DomainFqdn.Trim();
+        _savedBaseDn = BaseDn.Trim();
+        _savedUseLdaps = UseLdaps;
+        _savedPort = Port.Trim();
+        RecalculateDirty();
         if (!string.IsNullOrWhiteSpace(saveMessage))
             ShowSaveOverlay(saveMessage!);
     }
@@ -831,7 +835,8 @@ public sealed class SettingsViewModel : INotifyPropertyChanged
 
         var refreshed = AppServiceFactory.RefreshLicensingAsync().GetAwaiter().GetResult();
         RefreshLicenseInformation(refreshed);
-        CaptureCurrentStateAsBaseline();
+        _savedSharedLicensePath = SharedLicensePath.Trim();
+        RecalculateDirty();
 
         if (!string.IsNullOrWhiteSpace(saveMessage))
             ShowSaveOverlay(saveMessage!);
@@ -841,7 +846,8 @@ public sealed class SettingsViewModel : INotifyPropertyChanged
     {
         TerminationConfigService.SwitchActiveProfileStorageFolder(ProfileStorageFolder);
         ProfileStorageFolder = TerminationConfigService.ActiveProfileStorageFolder;
-        CaptureCurrentStateAsBaseline();
+        _savedProfileStorageFolder = ProfileStorageFolder.Trim();
+        RecalculateDirty();
 
         if (!string.IsNullOrWhiteSpace(saveMessage))
             ShowSaveOverlay(saveMessage!);
@@ -861,7 +867,8 @@ public sealed class SettingsViewModel : INotifyPropertyChanged
             PerformedBy = Environment.UserName
         });
 
-        CaptureCurrentStateAsBaseline();
+        _savedExecutionMode = ExecutionMode;
+        RecalculateDirty();
         if (!string.IsNullOrWhiteSpace(saveMessage))
             ShowSaveOverlay(saveMessage!);
     }

@@ -895,6 +895,7 @@ public sealed class TerminationConfigViewModel : INotifyPropertyChanged
 
         var profile = CreateCurrentProfileSnapshot(SelectedProfile.Profile.ProfileName);
         profile.IsBuiltIn = SelectedProfile.IsBuiltIn;
+        profile.ProfileId = SelectedProfile.Profile.ProfileId;
 
         TerminationProfileService.SaveProfile(profile);
         PersistCurrentConfig(config);
@@ -1074,7 +1075,7 @@ public sealed class TerminationConfigViewModel : INotifyPropertyChanged
             ? "No selected profile."
             : FindProfileMismatch(currentConfig, selectedProfile);
         var matchesSelectedProfileEditableContent = selectedProfile is not null && string.IsNullOrEmpty(firstMismatch);
-        var shouldPrompt = !matchesSelectedProfileEditableContent;
+        var shouldPrompt = !matchesSelectedProfileEditableContent || HasUnsavedExecutionSettings(currentConfig);
 
         if (!shouldPrompt)
         {
@@ -1303,8 +1304,8 @@ public sealed class TerminationConfigViewModel : INotifyPropertyChanged
         _isApplyingProfileSelection = true;
         try
         {
-            PendingSelectedProfile = selected;
             SelectedProfile = selected;
+            PendingSelectedProfile = selected;
         }
         finally
         {
@@ -1996,7 +1997,12 @@ public sealed class TerminationConfigViewModel : INotifyPropertyChanged
         }
 
         return !ProfilesMatch(CreateSelectedProfileSnapshot(), _lastSavedSelectedProfileSnapshot)
-               || currentConfig.ExecutionMode != _lastSavedConfig.ExecutionMode
+               || HasUnsavedExecutionSettings(currentConfig);
+    }
+
+    private bool HasUnsavedExecutionSettings(TerminationConfig currentConfig)
+    {
+        return currentConfig.ExecutionMode != _lastSavedConfig.ExecutionMode
                || !string.Equals(currentConfig.CleanupOu, _lastSavedConfig.CleanupOu, StringComparison.Ordinal)
                || currentConfig.CleanupThresholdDays != _lastSavedConfig.CleanupThresholdDays
                || currentConfig.CleanupOnStartup != _lastSavedConfig.CleanupOnStartup;
