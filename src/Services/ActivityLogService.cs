@@ -49,7 +49,7 @@ public static class ActivityLogService
             return RecoverUnreadableLog(raw, ex);
         }
 
-        entries = EnsureDebugSeedEntries(entries);
+        entries = RemoveNullEntries(entries);
         entries = PruneEntries(entries);
 
         try
@@ -297,7 +297,7 @@ public static class ActivityLogService
             .ToList();
     }
 
-    private static List<ActivityEntry> EnsureDebugSeedEntries(List<ActivityEntry> entries)
+    private static List<ActivityEntry> RemoveNullEntries(List<ActivityEntry> entries)
     {
         return entries.Where(entry => entry is not null).ToList();
     }

@@ -82,7 +82,7 @@ public sealed class DirectoryConnectionManager
 
     private static async Task<DirectoryOperationResult> TryPingWithWarmupRetryAsync(
         LdapDirectoryContext ldapContext,
-        CancellationToken ct,
+        CancellationToken linkedToken,
         CancellationToken callerToken)
     {
         const int maxAttempts = 2;
@@ -91,7 +91,7 @@ public sealed class DirectoryConnectionManager
             var pingTimer = Stopwatch.StartNew();
             try
             {
-                var pingResult = await ldapContext.PingAsync(ct).ConfigureAwait(false);
+                var pingResult = await ldapContext.PingAsync(linkedToken).ConfigureAwait(false);
                 pingTimer.Stop();
 
                 if (pingResult.IsSuccess)

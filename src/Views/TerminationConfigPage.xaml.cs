@@ -65,7 +65,7 @@ namespace ADTermPro.Views
 
         private void Page_PreviewMouseWheel(object sender, MouseWheelEventArgs e)
         {
-            ScrollValidationPopup(e);
+            ScrollSearchDropdown(e);
         }
 
         private void SaveProfileButton_Click(object sender, RoutedEventArgs e)
@@ -75,12 +75,12 @@ namespace ADTermPro.Views
 
         private void GroupSearchResultsScrollViewer_PreviewMouseWheel(object sender, MouseWheelEventArgs e)
         {
-            ScrollValidationPopup(e);
+            ScrollSearchDropdown(e);
         }
 
         private void AttributeSearchResultsScrollViewer_PreviewMouseWheel(object sender, MouseWheelEventArgs e)
         {
-            ScrollValidationPopup(e);
+            ScrollSearchDropdown(e);
         }
 
         private void ProfileSelector_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -808,7 +808,7 @@ namespace ADTermPro.Views
             e.Handled = true;
         }
 
-        private void ScrollValidationPopup(MouseWheelEventArgs e)
+        private void ScrollSearchDropdown(MouseWheelEventArgs e)
         {
             if (TryScrollPopup(GroupSearchResultsScrollViewer, _viewModel.IsGroupSearchDropdownVisible, _viewModel.GroupSearchResults.Count, e))
             {
