@@ -119,7 +119,7 @@ public sealed class ActivityEntry
         if (ActivityType != ActivityType.Info)
             return basicSummary;
 
-        string friendly = Title switch
+        return Title switch
         {
             "Directory Connected" => basicSummary.Replace("Directory connection established to ", "Connected to ", StringComparison.OrdinalIgnoreCase),
             "Directory Connection Failed" => "Directory connection failed.",
@@ -128,8 +128,6 @@ public sealed class ActivityEntry
             "Shared License Validation Failed" => "Shared license validation failed.",
             _ => basicSummary
         };
-
-        return friendly;
     }
 
     private string BuildFormattedDetails()

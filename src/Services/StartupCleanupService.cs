@@ -99,19 +99,19 @@ public static class StartupCleanupService
 
     private static void AppendExecutionActivity(Models.CleanupExecutionResult result)
     {
-        var executionData = ExecutionActivityEntryFactory.CreateCleanupEntry(result);
+        var entry = ExecutionActivityEntryFactory.CreateCleanupEntry(result);
         ActivityLogService.Append(new Models.ActivityEntry
         {
-            Id = executionData.Id,
-            TimestampUtc = executionData.TimestampUtc,
-            ActivityType = executionData.ActivityType,
+            Id = entry.Id,
+            TimestampUtc = entry.TimestampUtc,
+            ActivityType = entry.ActivityType,
             Title = BuildExecutionTitle(result),
             Summary = BuildExecutionSummary(result),
             Details = BuildExecutionDetails(result),
-            PerformedBy = executionData.PerformedBy,
-            RelatedUserCount = executionData.RelatedUserCount,
-            TerminationMode = executionData.TerminationMode,
-            ExecutionData = executionData.ExecutionData
+            PerformedBy = entry.PerformedBy,
+            RelatedUserCount = entry.RelatedUserCount,
+            TerminationMode = entry.TerminationMode,
+            ExecutionData = entry.ExecutionData
         });
     }
 
@@ -163,7 +163,7 @@ public static class StartupCleanupService
             return "Startup cleanup found no eligible accounts";
         }
 
-        var statusText = result.Request.ExecutionMode == Models.ExecutionMode.DryRun
+        return result.Request.ExecutionMode == Models.ExecutionMode.DryRun
             ? result.Status switch
             {
                 Models.ExecutionResultStatus.Success => $"Startup cleanup dry run evaluated {result.EligibleAccountCount} eligible account(s)",
@@ -176,8 +176,6 @@ public static class StartupCleanupService
                 Models.ExecutionResultStatus.CompletedWithIssues => $"Startup cleanup partial failure for {result.EligibleAccountCount} eligible account(s)",
                 _ => $"Startup cleanup failed for {result.EligibleAccountCount} eligible account(s)"
             };
-
-        return statusText;
     }
 
     private static string BuildExecutionSummary(Models.CleanupExecutionResult result)
