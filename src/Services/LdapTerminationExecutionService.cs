@@ -439,7 +439,7 @@ public sealed partial class LdapTerminationExecutionService : ITerminationExecut
             var currentGroups = ReadCurrentGroups(connection, resolved.MemberOf);
             var unresolvedCurrentGroups = currentGroups.Where(group => !group.IsResolvable).ToList();
             var currentRemovableGroups = currentGroups
-                .Where(group => group.IsResolvable && !MatchesGroupIdentity(group, "Domain Users"))
+                .Where(group => group.IsResolvable && !MatchesGroupIdentity(group, TerminationConfigService.DomainUsersGroupName))
                 .ToList();
             var removableGroups = config.GroupHandlingMode switch
             {
@@ -473,7 +473,7 @@ public sealed partial class LdapTerminationExecutionService : ITerminationExecut
             }
 
             var removed = new List<string>();
-            var unresolvedOnSkipped = unresolvedCurrentGroups.Select(FormatUnresolvedGroupDiagnostic).ToList();
+            var skipped = unresolvedCurrentGroups.Select(FormatUnresolvedGroupDiagnostic).ToList();
             var failures = new List<string>();
             var originalUserDn = resolved.OriginalDistinguishedName;
             var currentUserDn = resolved.CurrentDistinguishedName;
@@ -488,7 +488,7 @@ public sealed partial class LdapTerminationExecutionService : ITerminationExecut
                         break;
                     case GroupRemovalStatus.AlreadyAbsent:
                     case GroupRemovalStatus.Skipped:
-                        unresolvedOnSkipped.Add(FormatGroupRemovalDiagnostic(group, removalOutcome));
+                        skipped.Add(FormatGroupRemovalDiagnostic(group, removalOutcome));
                         break;
                     default:
                         failures.Add(FormatGroupRemovalDiagnostic(group, removalOutcome));
@@ -503,7 +503,7 @@ public sealed partial class LdapTerminationExecutionService : ITerminationExecut
                     StepName = "Group Handling",
                     IsSuccess = false,
                     Summary = $"Group handling completed with {failures.Count} failure(s).",
-                    Details = BuildGroupHandlingDetails(null, removed, unresolvedOnSkipped, failures)
+                    Details = BuildGroupHandlingDetails(null, removed, skipped, failures)
                 };
             }
 
@@ -517,7 +517,7 @@ public sealed partial class LdapTerminationExecutionService : ITerminationExecut
                 Details = BuildGroupHandlingDetails(
                     removableGroups.Count == 0 ? "No removable group memberships matched the configured policy." : null,
                     removed,
-                    unresolvedOnSkipped,
+                    skipped,
                     failures)
             };
         }
