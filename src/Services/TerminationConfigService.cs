@@ -770,7 +770,7 @@ public static class TerminationConfigService
                 string.Equals(profile.ProfileId, normalized, StringComparison.OrdinalIgnoreCase)
                 || string.Equals(profile.ProfileName, normalized, StringComparison.OrdinalIgnoreCase));
 
-        return match?.ProfileId ?? "C-001";
+        return match?.ProfileId ?? CleanupProfileService.DefaultBuiltInProfileId;
     }
 
     private static bool TryReadProfileFile(string path, string fileLabel, out string json, out ProfileImportResult failure)
@@ -921,7 +921,7 @@ public static class TerminationConfigService
                 string.Equals(profile.ProfileId, normalized, StringComparison.OrdinalIgnoreCase)
                 || string.Equals(profile.ProfileName, normalized, StringComparison.OrdinalIgnoreCase));
 
-        return match?.ProfileId ?? ReservedTerminationProfileIds.FirstOrDefault(id => string.Equals(id, normalized, StringComparison.OrdinalIgnoreCase)) ?? "P-002";
+        return match?.ProfileId ?? ReservedTerminationProfileIds.FirstOrDefault(id => string.Equals(id, normalized, StringComparison.OrdinalIgnoreCase)) ?? TerminationProfileService.DefaultBuiltInProfileId;
     }
 
     private static bool ShouldRewriteTerminationProfilesDocument(TerminationProfilesDocument? source, TerminationProfilesDocument safeDocument)
@@ -1001,12 +1001,12 @@ public static class TerminationConfigService
         var normalized = profileName?.Trim() ?? string.Empty;
         if (string.Equals(normalized, DeleteImmediatelyProfileName, StringComparison.OrdinalIgnoreCase))
         {
-            return "P-001";
+            return TerminationProfileService.DeleteImmediatelyBuiltInProfileId;
         }
 
         if (string.Equals(normalized, DefaultBuiltInProfileName, StringComparison.OrdinalIgnoreCase))
         {
-            return "P-002";
+            return TerminationProfileService.DefaultBuiltInProfileId;
         }
 
         return string.Empty;
@@ -1016,7 +1016,7 @@ public static class TerminationConfigService
     {
         var normalized = profileName?.Trim() ?? string.Empty;
         return string.Equals(normalized, DefaultBuiltInCleanupProfileName, StringComparison.OrdinalIgnoreCase)
-            ? "C-001"
+            ? CleanupProfileService.DefaultBuiltInProfileId
             : string.Empty;
     }
 
@@ -1062,8 +1062,8 @@ public static class TerminationConfigService
         WriteIndented = true
     };
 
-    private static readonly string[] ReservedTerminationProfileIds = ["P-001", "P-002"];
-    private static readonly string[] ReservedCleanupProfileIds = ["C-001"];
+    private static readonly string[] ReservedTerminationProfileIds = [TerminationProfileService.DeleteImmediatelyBuiltInProfileId, TerminationProfileService.DefaultBuiltInProfileId];
+    private static readonly string[] ReservedCleanupProfileIds = [CleanupProfileService.DefaultBuiltInProfileId];
     private static readonly string ConfigPath = RuntimeDataPaths.File("termination-config.json");
 
     private sealed class TerminationConfigDocument

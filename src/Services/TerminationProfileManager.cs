@@ -225,8 +225,8 @@ public static class TerminationProfileService
     {
         return
         [
-            CreateCanonicalBuiltInProfile(DefaultBuiltInProfileId, "Disable and Move", TerminationMode.DisableAndMove),
-            CreateCanonicalBuiltInProfile(DeleteImmediatelyBuiltInProfileId, "Delete Immediately", TerminationMode.DeleteImmediately)
+            CreateCanonicalBuiltInProfile(DefaultBuiltInProfileId, DefaultBuiltInProfileName, TerminationMode.DisableAndMove),
+            CreateCanonicalBuiltInProfile(DeleteImmediatelyBuiltInProfileId, DeleteImmediatelyBuiltInProfileName, TerminationMode.DeleteImmediately)
         ];
     }
 

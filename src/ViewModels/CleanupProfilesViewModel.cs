@@ -21,7 +21,7 @@ namespace ADTermPro.ViewModels
         private bool _isDirty;
         private CleanupProfile _lastSavedProfileSnapshot = new();
         private string _lastSavedProfileName = string.Empty;
-        private string _lastSavedDefaultProfileName = "Default Cleanup";
+        private string _lastSavedDefaultProfileName = CleanupProfileService.DefaultBuiltInProfileName;
         private bool _savedCleanupOnStartup;
         private bool _isApplyingProfileSelection;
 
@@ -465,7 +465,7 @@ namespace ADTermPro.ViewModels
                 : null;
 
             selected ??= ProfileOptions.FirstOrDefault(profile => string.Equals(profile.Profile.ProfileName, defaultProfileName, StringComparison.OrdinalIgnoreCase));
-            selected ??= ProfileOptions.FirstOrDefault(profile => string.Equals(profile.Profile.ProfileName, "Default Cleanup", StringComparison.OrdinalIgnoreCase));
+            selected ??= ProfileOptions.FirstOrDefault(profile => string.Equals(profile.Profile.ProfileName, CleanupProfileService.DefaultBuiltInProfileName, StringComparison.OrdinalIgnoreCase));
             selected ??= ProfileOptions.FirstOrDefault();
 
             _isApplyingProfileSelection = true;

@@ -1114,7 +1114,7 @@ public sealed class TerminationConfigViewModel : INotifyPropertyChanged
         }
 
         var entry = _selectedGroupResult.CanonicalIdentifier;
-        if (string.Equals(entry, "Domain Users", StringComparison.OrdinalIgnoreCase)
+        if (string.Equals(entry, TerminationConfigService.DomainUsersGroupName, StringComparison.OrdinalIgnoreCase)
             && GroupHandlingMode == GroupHandlingMode.ClearOnly)
         {
             ClearGroupSearchState();
@@ -1139,7 +1139,7 @@ public sealed class TerminationConfigViewModel : INotifyPropertyChanged
         }
 
         var match = ManagedGroupEntries.FirstOrDefault(item => string.Equals(item, entry, StringComparison.OrdinalIgnoreCase));
-        if (match is not null && !string.Equals(match, "Domain Users", StringComparison.OrdinalIgnoreCase))
+        if (match is not null && !string.Equals(match, TerminationConfigService.DomainUsersGroupName, StringComparison.OrdinalIgnoreCase))
         {
             ManagedGroupEntries.Remove(match);
         }
@@ -1299,7 +1299,7 @@ public sealed class TerminationConfigViewModel : INotifyPropertyChanged
             ? ProfileOptions.FirstOrDefault(profile => string.Equals(profile.Profile.ProfileName, preferredName, StringComparison.OrdinalIgnoreCase))
             : null;
         selected ??= ProfileOptions.FirstOrDefault(profile => string.Equals(profile.Profile.ProfileName, defaultProfileName, StringComparison.OrdinalIgnoreCase));
-        selected ??= ProfileOptions.FirstOrDefault(profile => string.Equals(profile.Profile.ProfileName, "Disable and Move", StringComparison.OrdinalIgnoreCase));
+        selected ??= ProfileOptions.FirstOrDefault(profile => string.Equals(profile.Profile.ProfileName, TerminationProfileService.DefaultBuiltInProfileName, StringComparison.OrdinalIgnoreCase));
         selected ??= ProfileOptions.FirstOrDefault();
         _isApplyingProfileSelection = true;
         try
@@ -1557,7 +1557,7 @@ public sealed class TerminationConfigViewModel : INotifyPropertyChanged
         var matches = results
             .Select(MapGroupSearchResult)
             .Where(group => GroupHandlingMode != GroupHandlingMode.ClearOnly
-                            || !string.Equals(group.CanonicalIdentifier, "Domain Users", StringComparison.OrdinalIgnoreCase))
+                            || !string.Equals(group.CanonicalIdentifier, TerminationConfigService.DomainUsersGroupName, StringComparison.OrdinalIgnoreCase))
             .Where(group => ManagedGroupEntries.All(entry =>
                 !string.Equals(entry, group.CanonicalIdentifier, StringComparison.OrdinalIgnoreCase)))
             .ToList();

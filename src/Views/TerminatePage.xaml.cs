@@ -956,7 +956,7 @@ public partial class TerminatePage : Page, INotifyPropertyChanged
             : null;
 
         selected ??= ProfileOptions.FirstOrDefault(profile =>
-            string.Equals(profile.Profile.ProfileName, "Disable and Move", StringComparison.OrdinalIgnoreCase));
+            string.Equals(profile.Profile.ProfileName, TerminationProfileService.DefaultBuiltInProfileName, StringComparison.OrdinalIgnoreCase));
 
         _isApplyingSelectedProfile = true;
         try
