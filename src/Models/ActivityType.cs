@@ -1,15 +1,9 @@
-namespace ADTermPro.Models;
-
-public static class ActivityTypeExtensions
+namespace ADTermPro.Models
 {
-    public static string ToDisplayName(this ActivityType type)
+    public enum ActivityType
     {
-        return type switch
-        {
-            ActivityType.Termination => "Termination",
-            ActivityType.Cleanup => "Cleanup",
-            ActivityType.Info => "Info",
-            _ => type.ToString()
-        };
+        Termination,
+        Cleanup,
+        Info
     }
 }

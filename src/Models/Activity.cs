@@ -1,9 +1,0 @@
-namespace ADTermPro.Models
-{
-    public enum ActivityType
-    {
-        Termination,
-        Cleanup,
-        Info
-    }
-}
